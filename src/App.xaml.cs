@@ -1,0 +1,4 @@
+namespace Compteur {
+    public partial class App : System.Windows.Application {
+    }
+}
