@@ -116,7 +116,7 @@ namespace Compteur
                     //activite
 
                     var listactivite = from r in tableCompteur.AsEnumerable()
-                                     group r by r.Field<string>("activite") into a
+                                     group r by r.Field<string>("activite")?.Trim() into a
                                      orderby a.Key
                                      select a.Key;
                     listActivite.Items.Clear();
@@ -157,7 +157,7 @@ namespace Compteur
                     dep = r.Field<string>("dep"),
                     reg = r.Field<string>("region"),
                     pay = r.Field<string>("pays"),
-                    act = r.Field<string>("activite")
+                    act = r.Field<string>("activite")?.Trim()
                 }).AsEnumerable();
                 switch (nom.SelectedIndex)
                 {
