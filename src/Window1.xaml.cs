@@ -43,20 +43,29 @@ namespace Compteur
                     OleDbConnection cn = new OleDbConnection(conString);
                     OleDbCommand cmd = new OleDbCommand(sqlString, cn);
                     OleDbDataAdapter da = new OleDbDataAdapter(cmd);
-                    tableCompteur = new DataTable();
+                    // The file is read into a new table, which replaces the current one only once
+                    // Fill has succeeded.
+                    DataTable table = new DataTable();
                     // Columns are declared before Fill, which matches source columns by name; CSV
                     // headers with other names are appended as extra columns, and these seven stay
                     // null.
-                    tableCompteur.Columns.AddRange(new DataColumn[] { new DataColumn("nom"),
+                    table.Columns.AddRange(new DataColumn[] { new DataColumn("nom"),
                                                                         new DataColumn("tel"),
                                                                         new DataColumn("fax"),
                                                                         new DataColumn("dep"),
                                                                         new DataColumn("region"),
                                                                         new DataColumn("pays"),
                                                                         new DataColumn("activite"), } );
-                    cn.Open();
-                    da.Fill(tableCompteur);
-                    cn.Close();
+                    try
+                    {
+                        cn.Open();
+                        da.Fill(table);
+                    }
+                    finally
+                    {
+                        cn.Close();
+                    }
+                    tableCompteur = table;
 
                     // Resetting the combo boxes raises their SelectionChanged handlers, which
                     // disable the lists before they are refilled.
@@ -136,9 +145,10 @@ namespace Compteur
             }
             catch (Exception err)
             {
-                // Any failure while opening or reading is only written to the debug trace file;
-                // the window keeps the previous table and lists.
+                // Any failure while opening or reading is shown to the user and written to the
+                // debug trace file; the window keeps the previous table and lists.
                 System.Diagnostics.Debug.WriteLine(err);
+                MessageBox.Show(this, err.Message, "Compteur", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
