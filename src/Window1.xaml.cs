@@ -18,9 +18,9 @@ namespace Compteur
             InitializeComponent(); 
             // Debug output goes to error.txt in the working directory, flushed after each write so
             // the trace survives a crash.
-            System.Diagnostics.TextWriterTraceListener tr1 = new System.Diagnostics.TextWriterTraceListener("error.txt");
-            tr1.TraceOutputOptions = System.Diagnostics.TraceOptions.Callstack | System.Diagnostics.TraceOptions.DateTime |System.Diagnostics.TraceOptions.LogicalOperationStack;
-            System.Diagnostics.Debug.Listeners.Add(tr1);
+            System.Diagnostics.TextWriterTraceListener traceListener = new System.Diagnostics.TextWriterTraceListener("error.txt");
+            traceListener.TraceOutputOptions = System.Diagnostics.TraceOptions.Callstack | System.Diagnostics.TraceOptions.DateTime |System.Diagnostics.TraceOptions.LogicalOperationStack;
+            System.Diagnostics.Debug.Listeners.Add(traceListener);
             System.Diagnostics.Debug.AutoFlush = true;
         }
 
