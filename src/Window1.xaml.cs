@@ -89,7 +89,7 @@ namespace Compteur
                         if (item==null)
                             listBoxItem.Content = "";
                         else
-                            listBoxItem.Content = item.ToString();
+                            listBoxItem.Content = item;
                         listPays.Items.Add(listBoxItem);
                     }
                     //DEP
@@ -104,7 +104,7 @@ namespace Compteur
                         if (item == null)
                             listBoxItem.Content = "";
                         else
-                            listBoxItem.Content = item.ToString();
+                            listBoxItem.Content = item;
                         listDepartement.Items.Add(listBoxItem);
                     }
                     //REGION
@@ -119,7 +119,7 @@ namespace Compteur
                         if (item == null)
                             listBoxItem.Content = "";
                         else
-                            listBoxItem.Content = item.ToString();
+                            listBoxItem.Content = item;
                         listRegion.Items.Add(listBoxItem);
                     }
                     //activite
@@ -135,7 +135,7 @@ namespace Compteur
                         if (item == null)
                             listBoxItem.Content = "";
                         else
-                            listBoxItem.Content = item.ToString().Trim();
+                            listBoxItem.Content = item;
                         listActivite.Items.Add(listBoxItem);
                     }
                     // Right after loading, the count is the total number of rows, matching the
